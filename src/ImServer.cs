@@ -134,15 +134,11 @@ internal class ImServer : ImClient
 				ArraySegment<byte> segment = new ArraySegment<byte>(buffer);
 				result =await  socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
 				// The loop exits once the socket leaves Open or another path removes this client
-				// id from _clients; only an empty offline list makes it call ReceiveAsync again,
-				// so with stored offline messages it keeps logging without reading.
+				// id from _clients; each pass reads the next frame, so a close frame ends it.
 				while (socket.State ==WebSocketState.Open &&_clients.ContainsKey(clientId))
 				{
 					Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收中......",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),nick,clientId));
-					if (offlineMsgValue.Length==0)
-					{
-						result = await socket.ReceiveAsync(segment, CancellationToken.None);
-					}
+					result = await socket.ReceiveAsync(segment, CancellationToken.None);
                     Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收任务结束", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId));
                 }
                 // CloseStatus is only set on a close frame; any other exit leaves it null, .Value
