@@ -320,8 +320,8 @@ internal class ImServer : ImClient
                                 queuelen = 10;
                                 string sendforafter = content["ToUserID"].ToString();
                                 WriteLogo("RedisSubScribleMessage 获取离线队列长度前", "");
-                                // The length is read before revoke deletions, so a revoke can
-                                // still trigger eviction based on the old count.
+                                // A revoke's deletions are taken off this length before the
+                                // cap is checked.
                                 long len = _redis.HLen(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice);
                                 WriteLogo("RedisSubScribleMessage 获取离线队列长度后", len + "");
 
@@ -345,7 +345,7 @@ internal class ImServer : ImClient
                                             alist.Add(t);
                                         }
                                         string[] strList = (string[])alist.ToArray(typeof(string));
-                                        _redis.HDel(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice, strList);
+                                        len -= _redis.HDel(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice, strList);
                                     }
                                 }
 
