@@ -132,18 +132,30 @@ internal class ImServer : ImClient
                 }
 				byte[] buffer = new byte[BufferSize];
 				ArraySegment<byte> segment = new ArraySegment<byte>(buffer);
-				result =await  socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-				// The loop exits once the socket leaves Open or another path removes this client
-				// id from _clients; each pass reads the next frame, so a close frame ends it.
-				while (socket.State ==WebSocketState.Open &&_clients.ContainsKey(clientId))
+				try
 				{
-					Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收中......",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),nick,clientId));
-					result = await socket.ReceiveAsync(segment, CancellationToken.None);
-                    Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收任务结束", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId));
+					result =await  socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+					// The loop exits once the socket leaves Open or another path removes this client
+					// id from _clients; each pass reads the next frame, so a close frame ends it.
+					while (socket.State ==WebSocketState.Open &&_clients.ContainsKey(clientId))
+					{
+						Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收中......",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),nick,clientId));
+						result = await socket.ReceiveAsync(segment, CancellationToken.None);
+                        Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收任务结束", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId));
+                    }
+				}
+				catch (WebSocketException ex4)
+				{
+					// A connection that drops without the close handshake ends the loop too, and the
+					// device is cleaned up below like one that closed.
+					Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "]:" + nick + "--连接未经关闭握手断开：" + ex4.Message);
+				}
+                // CloseStatus is only set on a close frame, which is answered; any other exit has
+                // nothing to answer and goes on to the same cleanup.
+                if (result?.CloseStatus != null)
+                {
+                    await socket.CloseAsync(result.CloseStatus.Value, result.CloseStatusDescription,CancellationToken.None);
                 }
-                // CloseStatus is only set on a close frame; any other exit leaves it null, .Value
-                // throws and the outer catch marks the device offline instead.
-                await socket.CloseAsync(result.CloseStatus.Value, result.CloseStatusDescription,CancellationToken.None);
                 _redis.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "LatestLogoutDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
 				_redis.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "status", "0");
 				_redis.HDel(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], new string[1] { "clientID" });

@@ -118,22 +118,30 @@ public class ImServerTests : IClassFixture<BackEnd>
     }
 
     [Fact]
-    public async Task CloseMarksTheDeviceOfflineAndLeavesItsGroups()
+    public async Task CloseOrADroppedConnectionMarksTheDeviceOfflineAndLeavesItsGroups()
     {
-        Guid clientId = Guid.NewGuid();
-        string userid = NewId(), chan = NewId();
-        using ClientWebSocket ws = await Connect(clientId, userid);
-        ImHelper.JoinChan(clientId, userid, "pc", chan);
+        // The close handshake, and a connection that drops without one.
+        foreach (Func<ClientWebSocket, Task> end in new Func<ClientWebSocket, Task>[]
+        {
+            ws => ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None),
+            ws => { ws.Abort(); return Task.CompletedTask; },
+        })
+        {
+            Guid clientId = Guid.NewGuid();
+            string userid = NewId(), chan = NewId();
+            using ClientWebSocket ws = await Connect(clientId, userid);
+            ImHelper.JoinChan(clientId, userid, "pc", chan);
 
-        await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+            await end(ws);
 
-        Eventually(() => !_redis.Exists(BackEnd.Prefix + "ChanList" + userid + "-pc"));
-        Assert.False(_redis.HExists(BackEnd.Prefix + "Chan" + chan + "-pc", userid));
-        var device = _redis.HGetAll(MemberList(userid));
-        Assert.Equal("0", device["status"]);
-        Assert.NotEmpty(device["LatestLogoutDate"]);
-        Assert.False(device.ContainsKey("clientID"));
-        Assert.False(_redis.HExists(BackEnd.Prefix + "Online", clientId.ToString()));
+            Eventually(() => !_redis.Exists(BackEnd.Prefix + "ChanList" + userid + "-pc"));
+            Assert.False(_redis.HExists(BackEnd.Prefix + "Chan" + chan + "-pc", userid));
+            var device = _redis.HGetAll(MemberList(userid));
+            Assert.Equal("0", device["status"]);
+            Assert.NotEmpty(device["LatestLogoutDate"]);
+            Assert.False(device.ContainsKey("clientID"));
+            Assert.False(_redis.HExists(BackEnd.Prefix + "Online", clientId.ToString()));
+        }
     }
 
     [Fact]
