@@ -211,7 +211,7 @@ internal class ImServer : ImClient
     }
     private async Task RedisSubScribleMessagenew(string chan, object msg)
     {
-        await Task.Run(delegate
+        await Task.Run(async delegate
         {
             try
             {
@@ -466,10 +466,9 @@ internal class ImServer : ImClient
                                     {
                                         WriteLogo("RedisSubScribleMessage --离线队列数据socket.SendAsync 接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息 前", "");
                                         Console.WriteLine("socket服务端向接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息");
-                                        // SendAsync is not awaited, so the catch only sees
-                                        // exceptions thrown synchronously; concurrent sends to one
-                                        // socket are not serialised here.
-                                        receiver.socket.SendAsync(aocOldArraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                                        // Each send is awaited, so the queue reaches the socket in
+                                        // order and a failed send lands in the catch.
+                                        await receiver.socket.SendAsync(aocOldArraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
                                         WriteLogo("RedisSubScribleMessage --离线队列数据socket.SendAsync 接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息 后", "");
                                     }
                                     catch (WebSocketException ex2)
@@ -490,7 +489,7 @@ internal class ImServer : ImClient
                                 {
                                     WriteLogo("RedisSubScribleMessage --socket.SendAsync 前", "");
                                     Console.WriteLine("socket服务端向接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息");
-                                    receiver.socket.SendAsync(aocOldArraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                                    await receiver.socket.SendAsync(aocOldArraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
                                     WriteLogo("RedisSubScribleMessage --socket.SendAsync 后", "");
                                 }
                                 catch (WebSocketException ex2)
