@@ -69,11 +69,11 @@ internal class ImServer : ImClient
 				var jsonValue = JsonConvert.DeserializeObject<(Guid, string)>(token_value);
                 Guid clientId = jsonValue.Item1;
 				string cdata = jsonValue.Item2;
-				var ccc = JsonConvert.DeserializeObject<ConcurrentDictionary<string, object>>(cdata);
+				var clientMetaData = JsonConvert.DeserializeObject<ConcurrentDictionary<string, object>>(cdata);
 
-				userid = ccc["userid"].ToString();
-                nick = ccc["nick"].ToString();
-                fromdevice = ccc["fromdevice"].ToString();
+				userid = clientMetaData["userid"].ToString();
+                nick = clientMetaData["nick"].ToString();
+                fromdevice = clientMetaData["fromdevice"].ToString();
                 socket = await context.WebSockets.AcceptWebSocketAsync();
                 Console.WriteLine(string.Format("[{0}]:{1}--{2}上线了 [IP:{3},端口:{4},线程ID为{5}]", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId, context.Connection.RemoteIpAddress.ToString(), context.Connection.RemotePort.ToString(), Thread.CurrentThread.ManagedThreadId));
                 ImServerClient im = new ImServerClient(socket, clientId, context.Connection.RemoteIpAddress.ToString(), context.Connection.RemotePort.ToString());
@@ -90,15 +90,15 @@ internal class ImServer : ImClient
                     // The per-device hash key is prefix + "MemberList" + userid + "-" +
                     // fromdevice, e.g. "MemberList42-pc"; every reader and writer below builds the
                     // same string, so the separator must not change alone.
-                    pipe.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "clientID", clientId);
-                    pipe.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "status", "1");
-                    pipe.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "userid", ccc["userid"]);
-                    pipe.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "LatestLoginDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
+                    pipe.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "clientID", clientId);
+                    pipe.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "status", "1");
+                    pipe.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "userid", clientMetaData["userid"]);
+                    pipe.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "LatestLoginDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
                     // Every field from the token data is also copied to the per-user hash (no
                     // device suffix), so the last login of any device overwrites shared fields.
-                    foreach (KeyValuePair<string, object> keyValuePair in ccc)
+                    foreach (KeyValuePair<string, object> keyValuePair in clientMetaData)
                     {
-                        pipe.HSet(_redisPrefix + "MemberList" + ccc["userid"], keyValuePair.Key, keyValuePair.Value);
+                        pipe.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"], keyValuePair.Key, keyValuePair.Value);
                     }
                     // Each accepted socket adds one to this client id's online count; the matching
                     // decrement runs on close, so a second device or tab makes the count 2, not 1.
@@ -108,7 +108,7 @@ internal class ImServer : ImClient
 
                 try
                 {
-                    string key = string.Format("{0}Offlinemsg{1}-{2}", _redisPrefix, ccc["userid"], ccc["fromdevice"]);
+                    string key = string.Format("{0}Offlinemsg{1}-{2}", _redisPrefix, clientMetaData["userid"], clientMetaData["fromdevice"]);
  
                     // Offline messages are stored with their timestamp string as the hash field,
                     // so ordering by key replays them oldest first as long as the timestamps have
@@ -122,8 +122,8 @@ internal class ImServer : ImClient
                     // device before anything relayed later on this socket.
                     foreach (string offlineMsg in offlineMsgList)
                     {
-                        ArraySegment<byte> arraySegment2 = new ArraySegment<byte>(Encoding.UTF8.GetBytes(offlineMsg));
-                        await socket.SendAsync(arraySegment2, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                        ArraySegment<byte> arraySegment = new ArraySegment<byte>(Encoding.UTF8.GetBytes(offlineMsg));
+                        await socket.SendAsync(arraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
                     }
                 }
                 catch (Exception ex)
@@ -144,11 +144,11 @@ internal class ImServer : ImClient
                         Console.WriteLine(string.Format("[{0}]:{1}--{2}--接收任务结束", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId));
                     }
 				}
-				catch (WebSocketException ex4)
+				catch (WebSocketException ex)
 				{
 					// A connection that drops without the close handshake ends the loop too, and the
 					// device is cleaned up below like one that closed.
-					Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "]:" + nick + "--连接未经关闭握手断开：" + ex4.Message);
+					Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "]:" + nick + "--连接未经关闭握手断开：" + ex.Message);
 				}
                 // CloseStatus is only set on a close frame, which is answered; any other exit has
                 // nothing to answer and goes on to the same cleanup.
@@ -156,9 +156,9 @@ internal class ImServer : ImClient
                 {
                     await socket.CloseAsync(result.CloseStatus.Value, result.CloseStatusDescription,CancellationToken.None);
                 }
-                _redis.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "LatestLogoutDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
-				_redis.HSet(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], "status", "0");
-				_redis.HDel(_redisPrefix + "MemberList" + ccc["userid"] + "-" + ccc["fromdevice"], new string[1] { "clientID" });
+                _redis.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "LatestLogoutDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
+				_redis.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "status", "0");
+				_redis.HDel(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], new string[1] { "clientID" });
 				ImServerClient temp;
 				wslist.TryRemove(newid, out temp);
 				if (!wslist.Any())
@@ -171,13 +171,13 @@ internal class ImServer : ImClient
 				// script decrements and deletes the field at zero or below in one Redis step, so
 				// two sockets closing together cannot leave a stale count.
 				_redis.Eval("if redis.call('HINCRBY', KEYS[1], '" + clientId.ToString() + "', '-1') <= 0 then redis.call('HDEL', KEYS[1], '" + clientId.ToString() + "') end return 1", new string[1] { _redisPrefix + "Online" });
-                LeaveChan(clientId, ccc["userid"].ToString(), ccc["fromdevice"].ToString(), GetChanListByClientId(ccc["userid"].ToString(), ccc["fromdevice"].ToString()));
+                LeaveChan(clientId, clientMetaData["userid"].ToString(), clientMetaData["fromdevice"].ToString(), GetChanListByClientId(clientMetaData["userid"].ToString(), clientMetaData["fromdevice"].ToString()));
                 Console.WriteLine(string.Format("[{0}]:{1}--{2}--下线了", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId));
             }
         }
-        catch (Exception ex3)
+        catch (Exception ex)
         {
-            Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "]:" + nick + "--Acceptor 连接webseoket失败，失败信息 ：" + ex3.Message);
+            Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "]:" + nick + "--Acceptor 连接webseoket失败，失败信息 ：" + ex.Message);
             _redis.HSet(_redisPrefix + "MemberList" + userid + "-" + fromdevice, "status", "0");
             _redis.HDel(_redisPrefix + "MemberList" + userid + "-" + fromdevice, new string[1] { "clientID" });
             _redis.HSet(_redisPrefix + "MemberList" + userid + "-" + fromdevice, "LatestLogoutDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
