@@ -42,7 +42,6 @@ internal class ImServer : ImClient
         string fromdevice = "";
 
         WebSocketReceiveResult result = null;
-        string[] offlineMsgValue = null;
 
         WebSocket socket;
         try
@@ -77,9 +76,8 @@ internal class ImServer : ImClient
                 socket = await context.WebSockets.AcceptWebSocketAsync();
                 Console.WriteLine(string.Format("[{0}]:{1}--{2}上线了 [IP:{3},端口:{4},线程ID为{5}]", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), nick, clientId, context.Connection.RemoteIpAddress.ToString(), context.Connection.RemotePort.ToString(), Thread.CurrentThread.ManagedThreadId));
                 ImServerClient im = new ImServerClient(socket, clientId, context.Connection.RemoteIpAddress.ToString(), context.Connection.RemotePort.ToString());
-                ConcurrentDictionary<Guid, ImServerClient> wslist = _clients.GetOrAdd(clientId, (Guid cliid) => new ConcurrentDictionary<Guid, ImServerClient>());
+                ConcurrentDictionary<Guid, ImServerClient> wslist = _clients.GetOrAdd(clientId, cliid => new ConcurrentDictionary<Guid, ImServerClient>());
 				Guid newid = Guid.NewGuid();
-				string text = socket.SubProtocol;
 				// A fresh Guid per socket lets one client id hold several live connections; the
 				// same key removes exactly this socket on close.
 				wslist.TryAdd(newid, im);
@@ -113,10 +111,8 @@ internal class ImServer : ImClient
                     // Offline messages are stored with their timestamp string as the hash field,
                     // so ordering by key replays them oldest first as long as the timestamps have
                     // the same number of digits.
-                    string[] offlineMsgList = _redis.HGetAll(key).Select((KeyValuePair<string, string> a) => (a.Key, a.Value)).OrderBy(((string, string) a) => a.Item1)
-                        .Select(((string, string) u) => u.Item2).ToArray();
-                  
-                    offlineMsgValue = offlineMsgList;
+                    string[] offlineMsgList = _redis.HGetAll(key).Select(a => (a.Key, a.Value)).OrderBy(a => a.Key)
+                        .Select(u => u.Value).ToArray();
 
                     // Replay runs before the receive loop starts, so stored messages reach the
                     // device before anything relayed later on this socket.
@@ -159,12 +155,10 @@ internal class ImServer : ImClient
                 _redis.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "LatestLogoutDate", new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString());
 				_redis.HSet(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], "status", "0");
 				_redis.HDel(_redisPrefix + "MemberList" + clientMetaData["userid"] + "-" + clientMetaData["fromdevice"], new string[1] { "clientID" });
-				ImServerClient temp;
-				wslist.TryRemove(newid, out temp);
+				wslist.TryRemove(newid, out _);
 				if (!wslist.Any())
 				{
-                    ConcurrentDictionary<Guid, ImServerClient> val;
-					_clients.TryRemove(clientId, out val);
+					_clients.TryRemove(clientId, out _);
 				}
 				_redis.HDel("evt_" + _redisPrefix + "Online", new string[1] { token_value });
 				// The online counter is kept per client id across all of that id's sockets; the
