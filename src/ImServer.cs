@@ -267,7 +267,7 @@ internal class ImServer : ImClient
                 );
 
                 WriteLogo("RedisSubScribleMessage 获取聊天消息内容后", "");
-                int count1 = 0;
+                int receiverCount = 0;
                 string receiverIds = "";
                 foreach (Guid receiveClientId in data.Item2)
                 {
@@ -282,44 +282,44 @@ internal class ImServer : ImClient
                         {
                             if (opetype == "add" || opetype == "revoke")
                             {
-                                count1++;
+                                receiverCount++;
                                 //根据收件人CLientID获取对应的工号
                                 WriteLogo("RedisSubScribleMessage 根据收件人CLientID获取对应的工号 前", "");
-                                string chatdirection2 = GetKeyByValue(chanid, sendtodevice, receiveClientId.ToString(), getChan);
+                                string receiveruserid = GetKeyByValue(chanid, sendtodevice, receiveClientId.ToString(), getChan);
 
-                                chatDirectionKey = chatdirection2;
-                                WriteLogo("RedisSubScribleMessage 根据收件人CLientID获取对应的工号 后=", chatdirection2 + "");
+                                chatDirectionKey = receiveruserid;
+                                WriteLogo("RedisSubScribleMessage 根据收件人CLientID获取对应的工号 后=", receiveruserid + "");
                                 // Receivers resolved to "all" get no counters, queue entry or
                                 // socket send.
-                                if (chatdirection2 == "all")
+                                if (receiveruserid == "all")
                                 {
                                     continue;
                                 }
 
-                                receiverIds += chatdirection2 + ",";
+                                receiverIds += receiveruserid + ",";
 
                                 //收件人userid
-                                if (string.IsNullOrEmpty(chatdirection2))
+                                if (string.IsNullOrEmpty(receiveruserid))
                                 {
                                     continue;
                                 }
-                                WriteLogo("RedisSubScribleMessage--" + _redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice + " 未读数量加1 前", "");
+                                WriteLogo("RedisSubScribleMessage--" + _redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice + " 未读数量加1 前", "");
                                 // The unread counter is not raised for the sender's own user id,
                                 // but the last content and time are still recorded for them.
-                                if (senderuserid != chatdirection2)
+                                if (senderuserid != receiveruserid)
                                 {
-                                    _redis.HIncrBy(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "unreadchan" + chanid, 1L);
+                                    _redis.HIncrBy(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "unreadchan" + chanid, 1L);
                                 }
-                                WriteLogo("RedisSubScribleMessage--" + _redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice + " 未读数量加1 后", "");
+                                WriteLogo("RedisSubScribleMessage--" + _redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice + " 未读数量加1 后", "");
 
-                                WriteLogo("RedisSubScribleMessage 最新内容放到redis里面 前=", chatdirection2 + "");
-                                _redis.HSet(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "lastcontentchan" + chanid, textContent ?? "");
-                                _redis.HSet(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "lastuserchan" + chanid, content["senderNick"]+"");
-                                WriteLogo("RedisSubScribleMessage 最新内容放到redis里面 后=", chatdirection2 + "");
+                                WriteLogo("RedisSubScribleMessage 最新内容放到redis里面 前=", receiveruserid + "");
+                                _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "lastcontentchan" + chanid, textContent ?? "");
+                                _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "lastuserchan" + chanid, content["senderNick"]+"");
+                                WriteLogo("RedisSubScribleMessage 最新内容放到redis里面 后=", receiveruserid + "");
                                 // Milliseconds since the Unix epoch in UTC, e.g. 1.7e12 range,
                                 // stored as text.
-                                long timestamp2 = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                                _redis.HSet(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "onetimestampunreadchan" + chanid, $"{timestamp2}");
+                                long timestampUnread = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+                                _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "onetimestampunreadchan" + chanid, $"{timestampUnread}");
                                 // The offline queue holds at most 10 entries per user and device;
                                 // the first value is overwritten.
                                 int queuelen = 20;
@@ -328,12 +328,12 @@ internal class ImServer : ImClient
                                 WriteLogo("RedisSubScribleMessage 获取离线队列长度前", "");
                                 // A revoke's deletions are taken off this length before the
                                 // cap is checked.
-                                long len = _redis.HLen(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice);
+                                long len = _redis.HLen(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice);
                                 WriteLogo("RedisSubScribleMessage 获取离线队列长度后", len + "");
 
                                 if (opetype == "revoke")
                                 {
-                                    Dictionary<string, string> getAllOffMsg = _redis.HGetAll(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice);
+                                    Dictionary<string, string> getAllOffMsg = _redis.HGetAll(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice);
                                     ArrayList alist = new ArrayList();
                                     // Revoke removes every stored message whose JSON text contains
                                     // the cid, matched as a substring, keyed by each message's
@@ -351,7 +351,7 @@ internal class ImServer : ImClient
                                             alist.Add(t);
                                         }
                                         string[] strList = (string[])alist.ToArray(typeof(string));
-                                        len -= _redis.HDel(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice, strList);
+                                        len -= _redis.HDel(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice, strList);
                                     }
                                 }
 
@@ -370,23 +370,23 @@ internal class ImServer : ImClient
                                     WriteLogo("RedisSubScribleMessage 取出最早一条消息并且删除 前", "");
                                     // Ordering by field name picks the oldest timestamp as the
                                     // entry to evict.
-                                    var keyValues = _redis.HGetAll(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice).OrderBy(a => a.Key).Select(a => (Key: a.Key, Value: a.Value)).ToArray().FirstOrDefault();
+                                    var keyValues = _redis.HGetAll(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice).OrderBy(a => a.Key).Select(a => (Key: a.Key, Value: a.Value)).ToArray().FirstOrDefault();
                                     string timestamp = keyValues.Key;
                                     ConcurrentDictionary<string, object> contentdeldata = JsonConvert.DeserializeObject<ConcurrentDictionary<string, object>>(keyValues.Value);
 
                                     WriteLogo("RedisSubScribleMessage 删除最早的消息 前","");
-                                    _redis.HDel(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice, timestamp);
+                                    _redis.HDel(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice, timestamp);
                                     WriteLogo("RedisSubScribleMessage 删除最早的消息 后", "");
                                     WriteLogo("RedisSubScribleMessage 取出最早一条消息并且删除 后", "");
 
-                                    string txtchatmsg = "";
+                                    string conversationId = "";
                                     if (contentdeldata["type"].ToString() == "chanmsg" && contentdeldata["opetype"].ToString() == "add")
                                     {
-                                        txtchatmsg = contentdeldata["ToUserID"].ToString();
+                                        conversationId = contentdeldata["ToUserID"].ToString();
                                         //记录删除消息的时间
                                         WriteLogo("RedisSubScribleMessage 记录删除消息的时间 前", "");
                                         long delchattimestamp = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                                        _redis.HSet(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "deletelasttimestampunreadchan" + txtchatmsg, $"{delchattimestamp}");
+                                        _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "deletelasttimestampunreadchan" + conversationId, $"{delchattimestamp}");
                                         WriteLogo("RedisSubScribleMessage 记录删除消息的时间 后", "");
                                     }
                                     // When an evicted private message was sent by this user, the
@@ -394,30 +394,30 @@ internal class ImServer : ImClient
                                     // conversation.
                                     if (contentdeldata["type"].ToString() == "privatemsg" && contentdeldata["opetype"].ToString() == "add")
                                     {
-                                        txtchatmsg = contentdeldata["SenderUserID"].ToString();
-                                        if (txtchatmsg == chatdirection2)
+                                        conversationId = contentdeldata["SenderUserID"].ToString();
+                                        if (conversationId == receiveruserid)
                                         {
-                                            txtchatmsg = contentdeldata["ToUserID"].ToString();
+                                            conversationId = contentdeldata["ToUserID"].ToString();
                                         }
-                                        _redis.HIncrBy(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "deleteunreadprivate" + txtchatmsg, 1L);
+                                        _redis.HIncrBy(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "deleteunreadprivate" + conversationId, 1L);
                                         long delchattimestamp = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                                        _redis.HSet(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "deletelasttimestampunreadprivate" + txtchatmsg, $"{delchattimestamp}");
+                                        _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "deletelasttimestampunreadprivate" + conversationId, $"{delchattimestamp}");
                                     }
 
                                     WriteLogo("RedisSubScribleMessage 消息放到Offlinemsg 前", "");
                                     // The new entry's field is the message timestamp; a second
                                     // message with the same timestamp overwrites the first.
-                                    _redis.HSet(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice, string.Format("{0}", jsonSend["timestamp"]), sendjson);
+                                    _redis.HSet(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice, string.Format("{0}", jsonSend["timestamp"]), sendjson);
                                     WriteLogo("RedisSubScribleMessage 消息放到Offlinemsg 后", "");
                                 }
                                 else
                                 {
                                     WriteLogo("RedisSubScribleMessage --记录最新的时间戳, 前", "");
                                     long timestampDel = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                                    _redis.HSet(_redisPrefix + "MemberList" + chatdirection2 + "-" + sendtodevice, "deletelasttimestampunreadchan" + sendforafter, $"{timestampDel}");
+                                    _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "deletelasttimestampunreadchan" + sendforafter, $"{timestampDel}");
                                     WriteLogo("RedisSubScribleMessage --记录最新的时间戳 后", "");
                                     WriteLogo("RedisSubScribleMessage --消息放到Offlinemsg 前", "");
-                                    _redis.HSet(_redisPrefix + "Offlinemsg" + chatdirection2 + "-" + sendtodevice, string.Format("{0}", content["timestamp"]), sendjson);
+                                    _redis.HSet(_redisPrefix + "Offlinemsg" + receiveruserid + "-" + sendtodevice, string.Format("{0}", content["timestamp"]), sendjson);
                                     WriteLogo("RedisSubScribleMessage --消息放到Offlinemsg 后", "");
                                 }
                             }
@@ -453,7 +453,7 @@ internal class ImServer : ImClient
 
                             foreach (string str in offlineMsgListGet)
                             {
-                                ArraySegment<byte> aocOldArraySegment = new ArraySegment<byte>(Encoding.UTF8.GetBytes(str));
+                                ArraySegment<byte> arraySegment = new ArraySegment<byte>(Encoding.UTF8.GetBytes(str));
                                 foreach (ImServerClient receiver in socketArr)
                                 {
                                     try
@@ -462,12 +462,12 @@ internal class ImServer : ImClient
                                         Console.WriteLine("socket服务端向接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息");
                                         // Each send is awaited, so the queue reaches the socket in
                                         // order and a failed send lands in the catch.
-                                        await receiver.socket.SendAsync(aocOldArraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                                        await receiver.socket.SendAsync(arraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
                                         WriteLogo("RedisSubScribleMessage --离线队列数据socket.SendAsync 接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息 后", "");
                                     }
-                                    catch (WebSocketException ex2)
+                                    catch (WebSocketException ex)
                                     {
-                                        Console.WriteLine("收件人当前网络已经断开，抛出异常:" + ex2.Message);
+                                        Console.WriteLine("收件人当前网络已经断开，抛出异常:" + ex.Message);
                                     }
                                 }
                             }
@@ -475,7 +475,7 @@ internal class ImServer : ImClient
                         else
                         {
                             WriteLogo("发送的消息转换成字节流前:" + receiveClientId, "");
-                            ArraySegment<byte> aocOldArraySegment = new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(jsonSend)));
+                            ArraySegment<byte> arraySegment = new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(jsonSend)));
                             WriteLogo("发送的消息转换成字节流后:" + receiveClientId, "");
                             foreach (ImServerClient receiver in socketArr)
                             {
@@ -483,12 +483,12 @@ internal class ImServer : ImClient
                                 {
                                     WriteLogo("RedisSubScribleMessage --socket.SendAsync 前", "");
                                     Console.WriteLine("socket服务端向接收端IP:" + receiver.ipAddress + ",端口：" + receiver.port + "发送信息");
-                                    await receiver.socket.SendAsync(aocOldArraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                                    await receiver.socket.SendAsync(arraySegment, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
                                     WriteLogo("RedisSubScribleMessage --socket.SendAsync 后", "");
                                 }
-                                catch (WebSocketException ex2)
+                                catch (WebSocketException ex)
                                 {
-                                    Console.WriteLine("收件人当前网络已经断开，抛出异常:" + ex2.Message);
+                                    Console.WriteLine("收件人当前网络已经断开，抛出异常:" + ex.Message);
                                 }
                             }
                         }
@@ -507,7 +507,7 @@ internal class ImServer : ImClient
                     }
                 }
                 WriteLogo("RedisSubScribleMessage receiveClientId 一端接受消息人员===", receiverIds);
-                WriteLogo("RedisSubScribleMessage receiveClientId 一端总数量===", count1 + "");
+                WriteLogo("RedisSubScribleMessage receiveClientId 一端总数量===", receiverCount + "");
             }
             catch (Exception ex)
             {
