@@ -320,10 +320,8 @@ internal class ImServer : ImClient
                                 // stored as text.
                                 long timestampUnread = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
                                 _redis.HSet(_redisPrefix + "MemberList" + receiveruserid + "-" + sendtodevice, "onetimestampunreadchan" + chanid, $"{timestampUnread}");
-                                // The offline queue holds at most 10 entries per user and device;
-                                // the first value is overwritten.
-                                int queuelen = 20;
-                                queuelen = 10;
+                                // The offline queue holds at most 10 entries per user and device.
+                                int queuelen = 10;
                                 string sendforafter = content["ToUserID"].ToString();
                                 WriteLogo("RedisSubScribleMessage 获取离线队列长度前", "");
                                 // A revoke's deletions are taken off this length before the
@@ -441,15 +439,14 @@ internal class ImServer : ImClient
                         // the new message.
                         if (content["type"].ToString() == "chanmsg" && content["opetype"].ToString() == "add")
                         {
-                            string sendToUser = chatDirectionKey;
-                            string offlinemsgKeyGet = _redisPrefix + "Offlinemsg" + sendToUser + "-" + sendtodevice;
-                            WriteLogo(_redisPrefix + "Offlinemsg" + sendToUser + "-" + sendtodevice + " 前", "客户端在线-获取离线队列数据");
+                            string offlinemsgKeyGet = _redisPrefix + "Offlinemsg" + chatDirectionKey + "-" + sendtodevice;
+                            WriteLogo(_redisPrefix + "Offlinemsg" + chatDirectionKey + "-" + sendtodevice + " 前", "客户端在线-获取离线队列数据");
                             string[] offlineMsgListGet = _redis.HGetAll(offlinemsgKeyGet)
                                 .Select(a => (Key: a.Key, Value: a.Value))
                                 .OrderBy(a => a.Key)
                                 .Select(u => u.Value)
                                 .ToArray();
-                            WriteLogo(_redisPrefix + "Offlinemsg" + sendToUser + "-" + sendtodevice + " 后", "客户端在线-获取离线队列数据");
+                            WriteLogo(_redisPrefix + "Offlinemsg" + chatDirectionKey + "-" + sendtodevice + " 后", "客户端在线-获取离线队列数据");
 
                             foreach (string str in offlineMsgListGet)
                             {
